@@ -102,12 +102,12 @@ namespace UUCCS_Updater
         {
             string currentDir = AppDomain.CurrentDomain.BaseDirectory;
             string tempDir = Path.Combine(currentDir, "temp");
-            string sourceExePath = Path.Combine(currentDir, "UUCCS.exe");
+            string mainExePath = Path.Combine(currentDir, "UUCCS.exe");
             string updateExePath = Path.Combine(tempDir, "UUCCS_update.exe");
 
             LogMessage($"当前目录: {currentDir}");
             LogMessage($"临时目录: {tempDir}");
-            LogMessage($"主程序路径: {sourceExePath}");
+            LogMessage($"主程序路径: {mainExePath}");
             LogMessage($"更新程序路径: {updateExePath}");
 
             // 检查源文件是否存在
@@ -117,18 +117,18 @@ namespace UUCCS_Updater
             }
 
             // 删除旧版本，失败时重命名
-            if (File.Exists(sourceExePath))
+            if (File.Exists(mainExePath))
             {
                 try
                 {
-                    File.Delete(sourceExePath);
+                    File.Delete(mainExePath);
                     LogMessage("已删除旧版本程序");
                 }
                 catch (IOException)
                 {
                     // 如果删除失败，尝试重命名
                     string backupName = Path.Combine(currentDir, $"UUCCS_old_{DateTime.Now:yyyyMMddHHmmss}.exe");
-                    File.Move(sourceExePath, backupName);
+                    File.Move(mainExePath, backupName);
                     LogMessage($"旧版本程序已重命名为: {backupName}");
                 }
                 catch (UnauthorizedAccessException)
@@ -140,7 +140,7 @@ namespace UUCCS_Updater
             }
 
             // 复制新版本
-            File.Copy(updateExePath, sourceExePath);
+            File.Copy(updateExePath, mainExePath);
             LogMessage("已复制更新文件到主程序位置");
 
             // 尝试删除更新文件
