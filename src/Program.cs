@@ -8,7 +8,7 @@ namespace UUCCS_Updater
 {
     class Program
     {
-        // 添加控制台窗口相关API
+        // 控制台窗口相关API
         [DllImport("kernel32.dll", EntryPoint = "GetConsoleWindow")]
         static extern IntPtr GetConsoleWindow();
 
